@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Specialized;
+using System.Diagnostics;
+using System.Threading;
 using Elratix.Diagnostics.Counters;
 using Xunit;
 
@@ -80,6 +82,45 @@ namespace Elratix.Diagnostics.Tests
             Assert.True(counter.Value >= 0);
             Assert.Throws<ArgumentException>(() => Initialized(new NetworkInterfaceCounter("readBytes-none"),
                 "counterName", "Bytes Received/sec", "counterInstance", "no-such-interface"));
+        }
+    
+        [Fact]
+        public void ServiceResourceUsageCounterSumsMatchingProcessesFromStartToEnd()
+        {
+            var argument = "3600 0." + new Random().Next(100000000, 999999999);
+            var pattern = "sleep " + argument.Replace(".", @"\.");
+            var memory = Initialized(new ServiceResourceUsageCounter("usedMemory-test"),
+                "processMatch", pattern, "counterName", "WorkingSet");
+            var cpu = Initialized(new ServiceResourceUsageCounter("cpuTime-test"),
+                "processMatch", pattern, "counterName", "PercentProcessorTime");
+            using (var sleep = Process.Start("sleep", argument))
+            {
+                Assert.True(Eventually(() => memory.Value > 0));
+                Assert.True(cpu.Value >= 0);
+
+                sleep.Kill();
+                sleep.WaitForExit();
+                Assert.True(Eventually(() => memory.Value == 0));
+            }
+        }
+
+        [Fact]
+        public void ServiceResourceUsageCounterRefusesUnknownProperty()
+        {
+            Assert.Throws<CounterInitializationException>(() => Initialized(new ServiceResourceUsageCounter("bad"),
+                "processMatch", "sleep", "counterName", "NoSuchProperty"));
+        }
+
+        // Process events come in every 10 s and process data is queried again every 9.5 s.
+        private static bool Eventually(Func<bool> condition)
+        {
+            for (var waited = 0; waited < 40000; waited += 500)
+            {
+                if (condition())
+                    return true;
+                Thread.Sleep(500);
+            }
+            return false;
         }
     }
 }
