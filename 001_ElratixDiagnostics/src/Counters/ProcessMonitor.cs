@@ -139,6 +139,8 @@ namespace Elratix.Diagnostics.Counters
             base.Dispose(disposing);
             if (!disposing)
                 return;
+            // A disposed instance is no longer handed out; the next caller gets a new one.
+            _instance = null;
 
             Log.Info("Shutting down ...");
             try
