@@ -367,7 +367,7 @@ namespace Elratix.Diagnostics.RRD.Configuration
 		/// Gets or sets the heartbeat.
 		/// </summary>
 		/// <value>Data source entity heartbeat value.</value>
-		[ConfigurationProperty("heartbeat")]
+		[ConfigurationProperty("heartbeat", DefaultValue = "00:00:00")]
 		public TimeSpan Heartbeat
 		{
 			// Heartbeat is optional, unlike Step on the database, so it can be left undeclared.
