@@ -97,8 +97,8 @@ namespace Elratix.Diagnostics.Tests
         [Fact]
         public void SectionsLoadDatabasesAndMappings()
         {
-            var databases = (DatabasesSection)ConfigurationManager.GetSection("rrdDatabases");
-            var mappings = (RrdMappingsSection)ConfigurationManager.GetSection("rrdMappings");
+            var databases = (DatabasesSection)ConfigurationManager.GetSection(RrdStorageProvider.DatabasesSectionName);
+            var mappings = (RrdMappingsSection)ConfigurationManager.GetSection(RrdStorageProvider.MappingsSectionName);
 
             var database = databases.Databases["memory"];
             Assert.Equal("rrd-test", databases.DataPath);
@@ -108,7 +108,7 @@ namespace Elratix.Diagnostics.Tests
             Assert.Equal(TimeSpan.FromSeconds(10), total.Heartbeat);
             Assert.Equal(0, total.Minimum);
             Assert.Null(total.Maximum);
-            Assert.Equal("total,1048576,/", database.DataSources["totalMiB"].RpnExpression);
+            Assert.Equal("total,1024,/", database.DataSources["totalKiB"].RpnExpression);
             var hour = database.Archives["hour"];
             Assert.Equal(RrdConsolidationFunction.Average, hour.ConsolidationFunction);
             Assert.Equal(0.25, hour.XFilesFactor);

@@ -87,6 +87,8 @@ namespace Elratix.Diagnostics.Tests
         [Fact]
         public void ServiceResourceUsageCounterSumsMatchingProcessesFromStartToEnd()
         {
+            // A monitor's Dispose disposes the shared process monitors; counters made after it get new ones.
+            new PerformanceMonitor(RrdStorageProviderTests.Configuration("test-unmapped")).Dispose();
             var argument = "3600 0." + new Random().Next(100000000, 999999999);
             var pattern = "sleep " + argument.Replace(".", @"\.");
             var memory = Initialized(new ServiceResourceUsageCounter("usedMemory-test"),
