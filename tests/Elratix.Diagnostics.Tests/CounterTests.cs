@@ -114,7 +114,7 @@ namespace Elratix.Diagnostics.Tests
         }
 
         // Process events come in every 10 s and process data is queried again every 9.5 s.
-        private static bool Eventually(Func<bool> condition)
+        internal static bool Eventually(Func<bool> condition)
         {
             for (var waited = 0; waited < 40000; waited += 500)
             {
