@@ -51,6 +51,8 @@ namespace Elratix.Diagnostics.Tests
                 "counterCategory", "Processor", "counterName", "% User Time", "counterInstance", "0");
             var memory = Initialized(new PerfCounter("total-memory"));
 
+            // A percentage is measured over the time since the previous read; a set reads on its step.
+            Thread.Sleep(1000);
             Assert.InRange(user.Value, 0, 100);
             Assert.Equal(new Microsoft.VisualBasic.Devices.ComputerInfo().TotalPhysicalMemory, memory.Value);
         }
