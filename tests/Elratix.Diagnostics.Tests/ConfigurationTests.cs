@@ -70,6 +70,8 @@ namespace Elratix.Diagnostics.Tests
                     .SetDefaultStorageProvider("applied")
                     .Apply();
 
+                // The providers stand directly inside the storage element, as the default collection.
+                Assert.Matches("<storage defaultProvider=\"applied\">\\s*<add name=\"applied\"", File.ReadAllText(file));
                 reader.DoCallBack(ReadStorage);
 
                 Assert.Equal("applied", reader.GetData("defaultProvider"));

@@ -23,11 +23,11 @@ namespace Elratix.Diagnostics.Configuration
         /// As the default collection, provider entries are written directly inside the storage
         /// element without a providers wrapper.
         /// </summary>
-        [ConfigurationProperty("providers", IsDefaultCollection = true, IsRequired = true)]
+        [ConfigurationProperty("", IsDefaultCollection = true, IsRequired = true)]
         public ProviderSettingsCollection Providers
         {
-            get { return (ProviderSettingsCollection)this["providers"]; }
-            protected set { this["providers"] = value; }
+            get { return (ProviderSettingsCollection)this[""]; }
+            protected set { this[""] = value; }
         }
     }
 }
