@@ -70,7 +70,7 @@ namespace Elratix.Diagnostics
                     return;
                 // A random initial delay in [0, Step) spreads first ticks of sets started
                 // together; with a 5 s step the first tick lands somewhere between 0 and 5 s.
-                var delay = TimeSpan.FromMilliseconds(new Random(DateTime.Now.Millisecond).NextDouble() * Step.TotalMilliseconds);
+                var delay = TimeSpan.FromMilliseconds(new Random(Guid.NewGuid().GetHashCode()).NextDouble() * Step.TotalMilliseconds);
                 _timer = new Timer(OnTimerCallBack, null, delay, Step);
                 Active = true;
             }
@@ -112,32 +112,39 @@ namespace Elratix.Diagnostics
 
         /// <summary>
         /// Only the Active check is locked; sampling runs outside the lock so a slow counter does
-        /// not block Stop.
+        /// not block Stop. It holds the counter list's lock instead, which Dispose takes before it
+        /// disposes the counters.
         /// </summary>
         protected void OnTimerCallBack(object state)
         {
-            lock (Syncroot)
-            {
-                if (!Active)
-                    return;
-            }
-
             var tempSet = new CounterSetSample();
-            foreach (IPerformanceCounter counter in Counters)
+            lock (_counters)
             {
-                try
+                lock (Syncroot)
                 {
-                    // A counter name that appears twice throws ArgumentException from the
-                    // dictionary, which is not caught here.
-                    tempSet.Add(counter.Name, counter.Value);
+                    if (!Active)
+                        return;
                 }
-                catch (InvalidOperationException)
+
+                foreach (IPerformanceCounter counter in Counters)
                 {
-                    Log.WarnFormat("Counter \"{0}\" in set \"{1}\" has not been initialized and thus will do not report data.", counter.Name, Name);
-                }
-                catch (PerformanceCounterException ex)
-                {
-                    Log.ErrorFormat("Error while retriving value from Counter \"{0}\" in set \"{1}\". {2}", counter.Name, Name, ex);
+                    try
+                    {
+                        tempSet.Add(counter.Name, counter.Value);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        Log.WarnFormat("Counter \"{0}\" in set \"{1}\" has not been initialized and thus will do not report data.", counter.Name, Name);
+                    }
+                    catch (PerformanceCounterException ex)
+                    {
+                        Log.ErrorFormat("Error while retriving value from Counter \"{0}\" in set \"{1}\". {2}", counter.Name, Name, ex);
+                    }
+                    catch (ArgumentException)
+                    {
+                        // The dictionary refuses a counter name that appears twice; the first value stays.
+                        Log.WarnFormat("Counter \"{0}\" appears twice in set \"{1}\"; only its first value is reported.", counter.Name, Name);
+                    }
                 }
             }
 
@@ -156,10 +163,11 @@ namespace Elratix.Diagnostics
                 if (!disposing)
                     return;
                 Stop();
-                foreach (IPerformanceCounter counter in Counters)
-                {
-                    counter.Dispose();
-                }
+                lock (_counters)
+                    foreach (IPerformanceCounter counter in Counters)
+                    {
+                        counter.Dispose();
+                    }
             }
             catch (Exception ex)
             {

@@ -22,6 +22,8 @@ namespace Elratix.Diagnostics.Tests
             {
                 set.Counters.Add(memory);
                 set.Counters.Add(unknown);
+                // A name that appears twice keeps its first value, and sampling goes on.
+                set.Counters.Add(memory);
                 set.Update += (sender, e) => samples.Add(e.Sample);
 
                 set.Start();
