@@ -52,7 +52,7 @@ namespace Elratix.Diagnostics.Configuration
             set { this["enabled"] = value; }
         }
 
-        [ConfigurationProperty("category")]
+        [ConfigurationProperty("category", DefaultValue = CounterSetCategory.Other)]
         public CounterSetCategory Category
         {
             get { return (CounterSetCategory)this["category"]; }
