@@ -79,11 +79,12 @@ namespace Elratix.Diagnostics
                 Log.WarnFormat("Counter \"{0}\" does not implement required interface {1}", element.Name, typeof(IPerformanceCounter).Name);
                 return null;
             }
+            IPerformanceCounter counterInst = null;
             try
             {
                 // The type must have a public constructor taking the counter name as a single
                 // string.
-                var counterInst = (IPerformanceCounter)Activator.CreateInstance(counterType, element.Name);
+                counterInst = (IPerformanceCounter)Activator.CreateInstance(counterType, element.Name);
                 counterInst.Intialize(element.Parameters);
                 return counterInst;
             }
@@ -94,6 +95,9 @@ namespace Elratix.Diagnostics
             }
             catch (Exception ex)
             {
+                // A counter that failed to initialize may already hold a system counter.
+                if (counterInst != null)
+                    counterInst.Dispose();
                 Log.WarnFormat("Can't initialize counter \"{0}\" of type: {1}. {2}", element.Name, counterType.Name, ex);
                 return null;
             }

@@ -119,5 +119,12 @@ namespace Elratix.Diagnostics.Counters
                 }
             }
         }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && _innerCounter != null)
+                _innerCounter.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }
