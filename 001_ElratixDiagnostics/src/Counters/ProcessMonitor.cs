@@ -41,9 +41,11 @@ namespace Elratix.Diagnostics.Counters
         {
             Log.Info("Initializing ...");
             //Call process enumeration
-            var listSearcher = new ManagementObjectSearcher("select ProcessId, CommandLine from Win32_Process");
-            foreach (ManagementObject processInfo in listSearcher.Get())
-                MapProcessCommandLine((uint)processInfo["ProcessId"], (string)processInfo["CommandLine"]);
+            using (var listSearcher = new ManagementObjectSearcher("select ProcessId, CommandLine from Win32_Process"))
+            using (var processes = listSearcher.Get())
+                foreach (ManagementObject processInfo in processes)
+                    using (processInfo)
+                        MapProcessCommandLine((uint)processInfo["ProcessId"], (string)processInfo["CommandLine"]);
             
             //Subscribe for process creation
             var creationQuery = new WqlEventQuery()
