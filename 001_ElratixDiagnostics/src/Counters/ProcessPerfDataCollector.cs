@@ -99,31 +99,35 @@ namespace Elratix.Diagnostics.Counters
         /// </summary>
         public double CalculatePerfData(uint[] pids, string counter)
         {
-            //Verify that counter is registered
-            if (!_query.SelectedProperties.Contains(counter))
-                throw new ArgumentException(string.Format("Counter {0} is not registered at collector", counter),
-                                            "counter");
-
-            RefreshData();
-            var hashedPids = GetHashedPids(pids);
-
-            double calculated = 0;
-            foreach (ManagementObject row in _cached)
+            // The cache is read under the lock that guards its refresh, disposal and the query.
+            lock (_syncRoot)
             {
-                if (!IsProcessDataValid(row))
-                    continue;//ignore invalid entries
+                //Verify that counter is registered
+                if (!_query.SelectedProperties.Contains(counter))
+                    throw new ArgumentException(string.Format("Counter {0} is not registered at collector", counter),
+                                                "counter");
 
-                var processId = (uint) row["IDProcess"]; 
-                if (hashedPids.ContainsKey(processId))
+                RefreshData();
+                var hashedPids = GetHashedPids(pids);
+
+                double calculated = 0;
+                foreach (ManagementObject row in _cached)
                 {
-                    if (Log.IsDebugEnabled)
-                        Log.DebugFormat("Process perfData for counter '{0}' [{1}] founded", counter, processId);
-                    // Example: two matched processes reporting 12 and 30 sum to 42.
-                    calculated += Convert.ToDouble(row[counter]);
-                }
-            }
+                    if (!IsProcessDataValid(row))
+                        continue;//ignore invalid entries
 
-            return  calculated;
+                    var processId = (uint) row["IDProcess"]; 
+                    if (hashedPids.ContainsKey(processId))
+                    {
+                        if (Log.IsDebugEnabled)
+                            Log.DebugFormat("Process perfData for counter '{0}' [{1}] founded", counter, processId);
+                        // Example: two matched processes reporting 12 and 30 sum to 42.
+                        calculated += Convert.ToDouble(row[counter]);
+                    }
+                }
+
+                return  calculated;
+            }
         }
 
         private static bool IsProcessDataValid(ManagementObject processData)
