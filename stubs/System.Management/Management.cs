@@ -14,11 +14,20 @@ using System.Threading;
 
 namespace System.Management
 {
+    public enum ManagementStatus
+    {
+        Failed,
+        Timedout
+    }
+
     public class ManagementException : Exception
     {
-        public ManagementException(string message) : base(message)
+        public ManagementException(string message, ManagementStatus errorCode = ManagementStatus.Failed) : base(message)
         {
+            ErrorCode = errorCode;
         }
+
+        public ManagementStatus ErrorCode { get; private set; }
     }
 
     public class ManagementBaseObject : IDisposable
@@ -215,7 +224,7 @@ namespace System.Management
                 {
                     if (untilTimeout > TimeSpan.Zero)
                         Thread.Sleep(untilTimeout);
-                    throw new ManagementException("Timed out");
+                    throw new ManagementException("Timed out", ManagementStatus.Timedout);
                 }
                 if (untilLook > TimeSpan.Zero)
                     Thread.Sleep(untilLook);

@@ -73,8 +73,13 @@ namespace Elratix.Diagnostics.Counters
                         InvokeNewEvent(new WmiEventArgs(eventObject));
                     }
                 }
-                catch (ManagementException)
+                catch (ManagementException e)
                 {
+                    // A timeout only lets the loop recheck _isActive; any other error ends the wait.
+                    if (e.ErrorCode == ManagementStatus.Timedout)
+                        continue;
+                    Log.Error("Error while waiting for events", e);
+                    return;
                 }
             }
         }
