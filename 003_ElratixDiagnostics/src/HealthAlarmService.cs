@@ -6,11 +6,16 @@ using System.Diagnostics;
 using System.IO;
 using System.ServiceProcess;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Elratix.Diagnostics {
     public class HealthAlarmService : ServiceBase {
         private static readonly ILog Log = LogManager.GetLogger(typeof (HealthAlarmService));
         private Process _script;
+        // Guards _script between the pool thread that starts the script and OnStop.
+        private readonly object _scriptLock = new object();
+        // Read while the script runs, so that it never blocks on a full error pipe.
+        private Task<string> _scriptErrors;
         private IContainer components;
 
         public HealthAlarmService() {
@@ -34,26 +39,28 @@ namespace Elratix.Diagnostics {
         }
 
         protected override void OnStop() {
-            if (_script != null) {
-                // Detach first so killing the script does not call Stop a second time.
-                _script.Exited -= OnStopScript;
-                // An exited script means the stop came from the script ending on its own, so its
-                // error output is logged.
-                if (_script.HasExited) {
-                    string errorMessage = _script.StandardError.ReadToEnd();
-                    if (string.IsNullOrEmpty(errorMessage)) {
-                        errorMessage = "Empty error message from script";
+            lock (_scriptLock) {
+                if (_script != null) {
+                    // Detach first so killing the script does not call Stop a second time.
+                    _script.Exited -= OnStopScript;
+                    // An exited script means the stop came from the script ending on its own, so its
+                    // error output is logged.
+                    if (_script.HasExited) {
+                        string errorMessage = _scriptErrors.Result;
+                        if (string.IsNullOrEmpty(errorMessage)) {
+                            errorMessage = "Empty error message from script";
+                        }
+
+                        Log.ErrorFormat("Alarm script terminated unexpectedly: {0}", errorMessage);
                     }
 
-                    Log.ErrorFormat("Alarm script terminated unexpectedly: {0}", errorMessage);
-                }
-
-                try {
-                    _script.Kill();
-                }
-                catch (Win32Exception) {
-                }
-                catch (InvalidOperationException) {
+                    try {
+                        _script.Kill();
+                    }
+                    catch (Win32Exception) {
+                    }
+                    catch (InvalidOperationException) {
+                    }
                 }
             }
 
@@ -86,15 +93,18 @@ namespace Elratix.Diagnostics {
 				CreateNoWindow = true,
 				RedirectStandardError = true
 			};
-			_script = new Process {
-				StartInfo = info,
-				EnableRaisingEvents = true
-			};
-			// Any script exit stops the whole service.
-			_script.Exited += OnStopScript;
-			// The container disposes the process along with the service.
-			components.Add(_script);
-			_script.Start();
+			lock (_scriptLock) {
+				_script = new Process {
+					StartInfo = info,
+					EnableRaisingEvents = true
+				};
+				// Any script exit stops the whole service.
+				_script.Exited += OnStopScript;
+				// The container disposes the process along with the service.
+				components.Add(_script);
+				_script.Start();
+				_scriptErrors = _script.StandardError.ReadToEndAsync();
+			}
 		}
 
 		protected override void Dispose(bool disposing) {

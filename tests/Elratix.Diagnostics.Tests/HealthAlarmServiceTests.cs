@@ -96,7 +96,9 @@ namespace Elratix.Diagnostics.Tests
             var log = new MemoryAppender();
             BasicConfigurator.Configure(LogManager.GetRepository(typeof(HealthAlarmService).Assembly), log);
             SetProductRoot(Installation);
-            Environment.SetEnvironmentVariable("ALARM_SCRIPT_END", "told to end");
+            // More than a pipe's buffer holds: the script ends only when its error output is read.
+            var message = "told to end " + new string('x', 100000);
+            Environment.SetEnvironmentVariable("ALARM_SCRIPT_END", message);
             try
             {
                 using (var service = new TestService())
@@ -104,7 +106,7 @@ namespace Elratix.Diagnostics.Tests
                     service.Start();
 
                     Assert.True(service.Stopped.Wait(10000));
-                    Assert.Contains(log.GetEvents(), logged => logged.RenderedMessage == "Alarm script terminated unexpectedly: told to end\n");
+                    Assert.Contains(log.GetEvents(), logged => logged.RenderedMessage == "Alarm script terminated unexpectedly: " + message + "\n");
                 }
             }
             finally
