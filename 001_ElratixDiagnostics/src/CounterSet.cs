@@ -111,7 +111,7 @@ namespace Elratix.Diagnostics
         }
 
         /// <summary>
-        /// Only the Active check is locked; sampling runs outside the lock so a slow counter does
+        /// Only the Active check takes Syncroot; sampling runs outside it so a slow counter does
         /// not block Stop. It holds the counter list's lock instead, which Dispose takes before it
         /// disposes the counters.
         /// </summary>
