@@ -243,11 +243,11 @@ namespace Elratix.Diagnostics.RRD.Configuration
 		/// Adds new CounterSet settings mapping to databases collection.
 		/// </summary>
 		/// <param name="name">The CounterSet (database) name.</param>
-		/// <param name="groupName">The CounterSet database name.</param>
-		public void Add(string name, string groupName)
+		/// <param name="dbName">The CounterSet database name.</param>
+		public void Add(string name, string dbName)
 		{
 			// The second argument becomes the target database name of the new mapping.
-			base.Add(new CounterSetMappingElement(name, groupName));
+			base.Add(new CounterSetMappingElement(name, dbName));
 		}
 	}
 
@@ -423,13 +423,13 @@ namespace Elratix.Diagnostics.RRD.Configuration
 		/// Initializes a new instance of the <see cref="T:CounterMappingElement"/> class.
 		/// </summary>
 		/// <param name="name">The counter name.</param>
-		/// <param name="counterName">Name of the database data source.</param>
-		public CounterMappingElement(string name, string counterName)
+		/// <param name="dataSourceName">Name of the database data source.</param>
+		public CounterMappingElement(string name, string dataSourceName)
 			: base(name)
 		{
 			// The element name identifies the counter, and this value names the database data
 			// source it feeds.
-			DataSourceName = counterName;
+			DataSourceName = dataSourceName;
 		}
 
 		/// <summary>
@@ -453,11 +453,11 @@ namespace Elratix.Diagnostics.RRD.Configuration
 		/// Adds new counter to data source collection.
 		/// </summary>
 		/// <param name="name">The counter name.</param>
-		/// <param name="counterName">Name of the database data source.</param>
-		public void Add(string name, string counterName)
+		/// <param name="dataSourceName">Name of the database data source.</param>
+		public void Add(string name, string dataSourceName)
 		{
 			// The first argument is the counter name and the second is the data source it maps to.
-			base.Add(new CounterMappingElement(name, counterName));
+			base.Add(new CounterMappingElement(name, dataSourceName));
 		}
 	}
 

@@ -28,9 +28,9 @@ namespace Elratix.Diagnostics.Counters
             {
                 _driveInfo = new DriveInfo(drive);
             }
-            catch (ArgumentException sde)
+            catch (ArgumentException ex)
             {
-                throw new ArgumentException(sde.Message, "parameters");
+                throw new ArgumentException(ex.Message, "parameters");
             }
         }
 

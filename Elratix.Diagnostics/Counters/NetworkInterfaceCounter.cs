@@ -85,16 +85,15 @@ namespace Elratix.Diagnostics.Counters
         /// Maps an adapter description to its counter instance form: characters illegal in file
         /// names and '#' become '_', and parentheses become square brackets.
         /// </summary>
-        private static string ReplaceInvalidPathChars(string fileName)
+        private static string ReplaceInvalidPathChars(string description)
         {
-            string inFileName = fileName;
             string illegal = new string(Path.GetInvalidFileNameChars()) + '#';
-            if(inFileName.IndexOfAny(illegal.ToCharArray()) >= 0)
+            if(description.IndexOfAny(illegal.ToCharArray()) >= 0)
                 for (int i = 0; i < illegal.Length; i++ )
-                    inFileName = inFileName.Replace(illegal[i], '_');
+                    description = description.Replace(illegal[i], '_');
 
-            inFileName = inFileName.Replace('(', '[').Replace(')', ']');
-            return inFileName;
+            description = description.Replace('(', '[').Replace(')', ']');
+            return description;
         }
 
         public string Name

@@ -77,10 +77,10 @@ namespace Elratix.Diagnostics.Counters
             using (var processObj = (ManagementBaseObject) e.EventObject["TargetInstance"])
             {
                 var processId = (uint) processObj["ProcessId"];
-                var processName = (string) processObj["CommandLine"];
+                var commandLine = (string) processObj["CommandLine"];
                 if (Log.IsDebugEnabled)
-                    Log.DebugFormat("Process {0} [{1}] started", processName, processId);
-                MapProcessCommandLine(processId, processName);
+                    Log.DebugFormat("Process {0} [{1}] started", commandLine, processId);
+                MapProcessCommandLine(processId, commandLine);
             }
         }
 
