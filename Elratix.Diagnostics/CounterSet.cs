@@ -51,8 +51,7 @@ namespace Elratix.Diagnostics
             {
                 if (!Active)
                     return _counters;
-                var result = new ReadOnlyCollection<IPerformanceCounter>(_counters);
-                return result;
+                return new ReadOnlyCollection<IPerformanceCounter>(_counters);
             }
         }
 
@@ -117,7 +116,7 @@ namespace Elratix.Diagnostics
         /// </summary>
         protected void OnTimerCallBack(object state)
         {
-            var tempSet = new CounterSetSample();
+            var sample = new CounterSetSample();
             lock (_counters)
             {
                 lock (Syncroot)
@@ -130,7 +129,7 @@ namespace Elratix.Diagnostics
                 {
                     try
                     {
-                        tempSet.Add(counter.Name, counter.Value);
+                        sample.Add(counter.Name, counter.Value);
                     }
                     catch (InvalidOperationException)
                     {
@@ -149,8 +148,8 @@ namespace Elratix.Diagnostics
             }
 
             //if at least one counter succeeded publish sample
-            if (tempSet.Count > 0)
-                OnUpdate(new CounterSetUpdateEventArg(tempSet));
+            if (sample.Count > 0)
+                OnUpdate(new CounterSetUpdateEventArg(sample));
         }
 
         /// <summary>
