@@ -20,7 +20,7 @@ namespace Elratix.Diagnostics
         protected object Syncroot = new object();
         private Timer _timer;
 
-        public CounterSet(string name) : this(name, TimeSpan.FromSeconds(5))
+        public CounterSet(string name) : this(name, TimeSpan.FromSeconds(SamplingInterval.Minimal))
         {
         }
 
