@@ -12,7 +12,7 @@ namespace Elratix.Diagnostics.Counters
     internal class ProcessMonitor : System.ComponentModel.Component
     {
         private static ProcessMonitor _instance;
-        private static readonly object SLock = new object();
+        private static readonly object InstanceLock = new object();
         private static ILog Log = LogManager.GetLogger(typeof(ProcessMonitor));
 
         private readonly object _syncRoot = new object();
@@ -30,7 +30,7 @@ namespace Elratix.Diagnostics.Counters
             get
             {
                 if (_instance == null)
-                    lock (SLock)
+                    lock (InstanceLock)
                         if (_instance == null)
                             _instance = new ProcessMonitor();
                 return _instance;

@@ -12,7 +12,7 @@ namespace Elratix.Diagnostics.Counters
     internal class ProcessPerfDataCollector : System.ComponentModel.Component
     {
         private static ProcessPerfDataCollector _instance;
-        private static readonly object GLock = new object();
+        private static readonly object InstanceLock = new object();
         private static ILog Log = LogManager.GetLogger(typeof(ProcessPerfDataCollector));
 
         private readonly object _syncRoot = new object();
@@ -33,7 +33,7 @@ namespace Elratix.Diagnostics.Counters
             get
             {
                 if (_instance == null)
-                    lock (GLock)
+                    lock (InstanceLock)
                         if (_instance == null)
                             _instance = new ProcessPerfDataCollector();
                 return _instance;
