@@ -353,7 +353,7 @@ namespace Elratix.Diagnostics.Configuration
                 CounterSetElement counterSet, 
                 string name)
         {
-            // Registers the counter with the same value for category and name.
+            // An empty category and counter name register a calculated counter, found by this name.
             AddSystemPerfCounter(name, string.Empty, string.Empty);
 
             if (!counterSet.CounterRefs.Contains(name))
